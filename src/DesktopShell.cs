@@ -29,12 +29,6 @@ internal sealed class LogoutOutcome {
     internal string Detail = "";
 }
 
-internal sealed class SignOutGate {
-    private bool active;
-    internal bool TryBegin() { if (active) return false; active = true; return true; }
-    internal void Finish() { active = false; }
-}
-
 internal static class DesktopReadCancellation {
     internal static CancellationToken ForRequest(string method, bool readPost, CancellationToken navigation) {
         // Only reads (GET, HEAD, or a POST marked as a read) follow the navigation token; writes
@@ -176,4 +170,3 @@ internal sealed class AccountReaderPlan {
 }
 
 internal sealed class LocalPane { internal readonly WebView2 View=new WebView2(); internal readonly Label LoadingCover=new Label{Text="Loading…",TextAlign=ContentAlignment.MiddleCenter,Visible=false}; internal bool Loading,Open,FilterAvailable,FilterExpanded; internal ulong LoadingNavigationId; internal string Path="/workspace",Title="Dashboard"; internal int Navigation; internal CancellationTokenSource Reads=new CancellationTokenSource(); internal Task Preparation; internal readonly Stopwatch Clock=new Stopwatch(); internal object RestoreState; }
-internal sealed class NavigationSnapshot { internal bool Home,Split; internal int Active; internal string[] Paths=new string[2]; internal string[] Titles=new string[2]; internal bool[] Open=new bool[2]; internal object[] ViewStates=new object[2]; }

@@ -134,9 +134,10 @@ static internal class LogoutTests {
    factories=0;
    using (var b=new Backend(Path.Combine(root,"cache-failure"), false, ()=>new HttpClient(new Probe{Reply=(r,c)=>Task.FromResult(Ok())}))) {
     b.LoadQa();
-    // FileShare.None keeps this file locked, so the cache clear is made to fail while sign-out
-    // goes on.
-    using (var locked=new FileStream(Path.Combine(root,"cache-failure","locked.bin"), FileMode.Create, FileAccess.ReadWrite, FileShare.None)) {
+    // The cache folder is replaced by a file of the same name, so the cache clear fails on every
+    // platform while sign-out goes on.
+    Directory.Delete(Path.Combine(root,"cache-failure")); File.WriteAllText(Path.Combine(root,"cache-failure"), "SYNTHETIC");
+    {
      var result=b.BeginLogout().GetAwaiter().GetResult();
      Check(!b.SignedIn && b.CacheClearFailed, "cache IO failure never leaves signed-in identity");
      Check(result.Confirmed, "cache IO failure does not prevent old server revocation");

@@ -136,10 +136,10 @@ internal static class NativeTests {
             }
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             byte[] cached = Encoding.UTF8.GetBytes("{\"sourceModified\":\"rev-1\",\"transactions\":[{\"amount\":123}],\"attachments\":{\"old\":true}}");
-            // With no cached snapshot the request body carries an empty args array, which asks for
-            // a full snapshot.
+            // With no cached snapshot the request body carries an empty cachedSourceModified array,
+            // which asks for a full snapshot.
             AccountReaderPlan fullFirst = AccountReaderPlan.Prepare(serializer, null);
-            Check(((object[])DesktopPolicy.Get(DesktopPolicy.Object(serializer.DeserializeObject(Encoding.UTF8.GetString(fullFirst.RequestBody))), "args")).Length == 0, "cache miss requests full snapshot");
+            Check(((object[])DesktopPolicy.Get(DesktopPolicy.Object(serializer.DeserializeObject(Encoding.UTF8.GetString(fullFirst.RequestBody))), "cachedSourceModified")).Length == 0, "cache miss requests full snapshot");
             // A cache entry that cannot be parsed is dropped, so no candidate exists and the full
             // source is requested.
             AccountReaderPlan fullBad = AccountReaderPlan.Prepare(serializer, Encoding.UTF8.GetBytes("bad"));
