@@ -241,8 +241,8 @@ internal sealed class DesktopClient:Form{
  }
  private string Canonical(string input){
   // Absolute URLs are reduced to path, query and fragment only for the site or local host; others
-  // return null.
-  Uri uri;if(Uri.TryCreate(input,UriKind.Absolute,out uri)){if(!DesktopPolicy.SiteUrl(input)&&!DesktopPolicy.LocalUrl(input))return null;input=uri.PathAndQuery+uri.Fragment;}
+  // return null. Input that starts with '/' is a path: Mono on Unix would read it as a file URL.
+  Uri uri;if(!input.StartsWith("/")&&Uri.TryCreate(input,UriKind.Absolute,out uri)){if(!DesktopPolicy.SiteUrl(input)&&!DesktopPolicy.LocalUrl(input))return null;input=uri.PathAndQuery+uri.Fragment;}
   if(!DesktopPolicy.SafePath(input))return null;
   var cut=input.IndexOfAny(new[]{'?','#'});var route=cut<0?input:input.Substring(0,cut);var suffix=cut<0?"":input.Substring(cut);
   // This prefix is rewritten to /dashboard-box/ before aliases from routes.json are applied; the
@@ -446,9 +446,9 @@ internal sealed class DesktopClient:Form{
     Reply(e,200,"application/json","{\"saved\":true}");return;
    }
     if(local=="/desktop/dashboard-context" || local=="/desktop/dashboard-layout"){
-    // Context is GET only; layout also accepts POST. Both refresh navigation authority first, and
-    // a generation change in between returns 401.
-    if(local.EndsWith("-context")&&method!="GET"||local.EndsWith("-layout")&&method!="GET"&&method!="POST"){Reply(e,405,"application/json","{\"error\":\"Unsupported local method\"}");return;}var generation=backend.Generation;await backend.RefreshNavigationAuthority();if(!backend.IsCurrent(generation)){Reply(e,401,"application/json","{\"error\":\"Sign in again\"}");return;}
+    // Context is GET only; layout also accepts POST. Both refresh navigation authority first when
+    // signed in; signed out, or a generation change in between, returns 401.
+    if(local.EndsWith("-context")&&method!="GET"||local.EndsWith("-layout")&&method!="GET"&&method!="POST"){Reply(e,405,"application/json","{\"error\":\"Unsupported local method\"}");return;}var generation=backend.Generation;if(backend.IsCurrent(generation))await backend.RefreshNavigationAuthority();if(!backend.IsCurrent(generation)){Reply(e,401,"application/json","{\"error\":\"Sign in again\"}");return;}
     var allowedGeometry=DashboardLayoutStore.Allowed(backend.Bootstrap,Path.Combine(directory,"web","dashboard-catalog.json"),Path.Combine(directory,"web","routes.json"));var graphs=new DashboardLayoutStore(Path.Combine(appData,"DashboardLayouts"));object outcome;
     // Same one-over buffer as the draft body: 8193 chars lets an 8192-char layout through and
     // rejects anything longer with 413.

@@ -101,6 +101,42 @@ internal static class Tests {
         return message;
     }
 
+    private const string Local = "https://app.pririzo-orbit.local";
+
+    /// <summary>
+    /// Answers each modal dialog (sign-in, message box) that opens; set by the test that expects it.
+    /// Unset, a dialog is cancelled. The captions of the dialogs seen are kept.
+    /// </summary>
+    private static Action<Form> answer;
+    private static readonly List<string> captions = new List<string>();
+    private static readonly HashSet<Form> answered = new HashSet<Form>();
+    private static void WatchDialogs() {
+        var timer = new System.Windows.Forms.Timer { Interval = 40 };
+        timer.Tick += (s, e) => {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !answered.Contains(f)).ToArray()) {
+                answered.Add(form); captions.Add(form.Text);
+                if (answer != null) answer(form); else form.Close();
+            }
+        };
+        timer.Start();
+    }
+
+    /// <summary>
+    /// Clicks the dialog's button whose text holds the word.
+    /// </summary>
+    private static void Click(Form form, string word) {
+        foreach (var control in form.Controls.Find("Submit", true).Concat(All(form)).OfType<Button>())
+            if (control.Text.Replace("&", "").Contains(word)) { control.PerformClick(); return; }
+        form.Close();
+    }
+    private static IEnumerable<Control> All(Control parent) { foreach (Control c in parent.Controls) { yield return c; foreach (var d in All(c)) yield return d; } }
+
+    private static CoreWebView2WebResourceResponse Fetch(CoreWebView2 page, string method, string url, string body = null, Dictionary<string, string> headers = null) {
+        return Await(page.FetchFromPage(method, url, body, headers));
+    }
+
+    private static string AppData(string mode) { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PRIRIZO ORBIT", "ResponsiveDesktop" + mode); }
+
     private static void OfflineStart() {
         using (var desk = new Desk(true)) {
             Check(desk.Shell.Source == "https://app.pririzo-orbit.local/responsive.html", "offline start: the shell shows responsive.html");
@@ -109,10 +145,136 @@ internal static class Tests {
         }
     }
 
+    private static void Modules() {
+        using (var desk = new Desk(true)) {
+            desk.Send(Message("action", "open", "path", "/store/overview", "label", "Store Overview"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/store/overview" && desk.Pane(0).DocumentText.Contains("id=\"label\"")), "modules: open loads the route in the pane from module.html");
+            Check((string)desk.State["title"] == "Store Overview" && Equals(desk.State["home"], false), "modules: the state names the open module");
+            desk.Send(Message("action", "layout", "layoutKey", desk.State["layoutKey"], "x", 0.0, "y", 0.25, "width", 1.0, "height", 0.75));
+            var view = desk.Panes[0].View;
+            Check(view.Visible && view.Top == (int)Math.Round(desk.Client.ClientSize.Height * 0.25) && view.Width == desk.Client.ClientSize.Width, "modules: the pane sits in the region the shell reported");
+            Post(desk.Pane(0), Message("action", "navigate", "path", "/fuel"));
+            Check(Wait(() => desk.Pane(0).Source == Local + "/fuel") && (string)desk.State["title"] == "Module", "modules: a page's navigate opens a Module");
+            Post(desk.Pane(0), Message("action", "moduleReady", "title", "Fuel"));
+            Check((string)desk.State["title"] == "Fuel", "modules: moduleReady names a navigated Module");
+            Post(desk.Pane(0), Message("action", "navigate", "path", "/p/951cf4a7"));
+            Check(Wait(() => desk.Pane(0).Source == Local + "/admin/control"), "modules: a /p/CODE link lands on its route");
+            desk.Send(Message("action", "back"));
+            Check(Wait(() => desk.Pane(0).Source == Local + "/fuel") && (string)desk.State["title"] == "Fuel", "modules: back restores the previous module");
+            desk.Send(Message("action", "home"));
+            Check(Equals(desk.State["home"], true) && Equals(desk.State["canBack"], false) && !view.Visible, "modules: home shows the menus and hides the panes");
+            desk.Send(Message("action", "split"));
+            Check(Wait(() => desk.Pane(1) != null && desk.Pane(1).Source == Local + "/workspace" && desk.Pane(0).Source == Local + "/workspace") && Equals(desk.State["split"], true), "modules: split opens the dashboard in both panes");
+            desk.Send(Message("action", "choosePane", "index", 1));
+            Check((int)desk.State["active"] == 1, "modules: choosePane makes the second pane active");
+            desk.Send(Message("action", "open", "path", "/reports", "label", "Report Studio"));
+            Check(Wait(() => desk.Pane(1).Source == Local + "/reports"), "modules: open goes to the chosen pane");
+            Post(desk.Pane(1), Message("action", "filterState", "visible", true, "expanded", false));
+            Check(Equals(desk.State["filterable"], true), "modules: a pane's filterState makes the state filterable");
+            desk.Send(Message("action", "filter"));
+            Check(desk.Pane(1).ReceivedMessages.Last().Contains("\"action\":\"filter\""), "modules: the shell's filter reaches the pane");
+            Post(desk.Pane(1), Message("action", "navigate", "path", "/login"));
+            Check(Wait(() => Equals(desk.State["signedIn"], false)) && captions.Last().Contains("Sign in"), "modules: a /login route signs out and opens sign-in");
+        }
+    }
+
+    private static void Appearance() {
+        using (var desk = new Desk(true)) {
+            desk.Send(Message("action", "appearanceMenu", "anchorRight", 0.9, "anchorBottom", 0.1));
+            Func<CoreWebView2> menu = () => { var v = Field<WebView2>(desk.Client, "appearanceView"); return v == null ? null : v.CoreWebView2; };
+            Check(Wait(() => menu() != null && menu().Source == Local + "/appearance-menu.html"), "appearance: the menu opens appearance-menu.html in a popup");
+            var file = Path.Combine(AppData("-QA"), "DesktopAppearance.json");
+            Post(menu(), Message("action", "appearanceSet", "palette", "ocean", "mode", "dark"));
+            Check(File.ReadAllText(file).Contains("\"ocean\"") && desk.Shell.ReceivedMessages.Last().Contains("\"palette\":\"ocean\""), "appearance: appearanceSet saves DesktopAppearance.json and tells the shell");
+            Check(menu().ReceivedMessages.Any(m => m.StartsWith("{\"type\":\"appearance\"") && m.Contains("\"mode\":\"dark\"")), "appearance: every open view receives the appearance");
+            int messages = desk.Shell.ReceivedMessages.Count;
+            Post(menu(), Message("action", "appearanceSet", "palette", "neon", "mode", "light"));
+            Check(File.ReadAllText(file).Contains("\"ocean\"") && desk.Shell.ReceivedMessages.Count == messages, "appearance: an unknown palette changes nothing");
+            Post(menu(), Message("action", "appearanceSet", "palette", "classic", "mode", "light"));
+        }
+    }
+
+    private static CoreWebView2 AccountPanel(Desk desk) {
+        desk.Send(Message("action", "accountMenu", "anchorRight", 0.95, "anchorBottom", 0.08));
+        Func<CoreWebView2> panel = () => { var v = Field<WebView2>(desk.Client, "accountView"); return v == null ? null : v.CoreWebView2; };
+        return Wait(() => panel() != null && panel().Source == Local + "/account-panel.html") ? panel() : null;
+    }
+
+    private static void AccountPanelOffline() {
+        using (var desk = new Desk(true)) {
+            var panel = AccountPanel(desk);
+            Check(panel != null, "account panel: accountMenu opens account-panel.html");
+            Post(panel, Message("action", "accountNavigate", "path", "/access"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/access"), "account panel: accountNavigate opens /access in the pane");
+            panel = AccountPanel(desk);
+            Post(panel, Message("action", "accountNavigate", "path", "/admin/control"));
+            Check(!Wait(() => desk.Pane(0).Source != Local + "/access", 500), "account panel: a path outside the account's menus is not opened");
+        }
+    }
+
+    private static void PageContextAndLayout() {
+        using (var desk = new Desk(true)) {
+            desk.Send(Message("action", "open", "path", "/workspace", "label", "Dashboard"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/workspace"), "page context: the dashboard opens");
+            var page = desk.Pane(0);
+            var boot = Fetch(page, "GET", "/desktop/bootstrap");
+            Check(boot.StatusCode == 200 && Parse(boot.Body)["desktopGeneration"].Equals(desk.Backend.Generation) && boot.Body.Contains("DEMO DATA"), "page context: bootstrap answers the account and the generation");
+            var context = Parse(Fetch(page, "GET", "/desktop/dashboard-context").Body);
+            Check(context.ContainsKey("dashboardLayout") && context.ContainsKey("profile"), "page context: dashboard-context adds the layout");
+            var saved = Fetch(page, "POST", "/desktop/dashboard-layout", "{\"action\":\"save\",\"order\":[\"standard.latest-issued\",\"admin.control\",\"standard.present-stock\",\"standard.latest-issued\",\"unknown\"],\"hidden\":[\"standard.latest-received\"]}");
+            Check(saved.StatusCode == 200 && saved.Body.Contains("\"order\":[\"standard.latest-issued\",\"standard.present-stock\"],\"hidden\":[\"standard.latest-received\"]"), "dashboard layout: save keeps allowed ids, in order, once each");
+            Check(Fetch(page, "GET", "/desktop/dashboard-layout").Body == saved.Body, "dashboard layout: load returns the saved layout");
+            Check(Fetch(page, "POST", "/desktop/dashboard-layout", "{\"action\":\"reset\"}").Body.Contains("\"order\":[]"), "dashboard layout: reset empties it");
+            Check(Fetch(page, "POST", "/desktop/dashboard-context", "{}").StatusCode == 405, "dashboard layout: POST to the context is 405");
+            Check(Fetch(page, "POST", "/desktop/dashboard-layout", "{\"action\":\"drop\"}").StatusCode == 400, "dashboard layout: an unknown action is 400");
+            Check(Fetch(page, "POST", "/desktop/dashboard-layout", "{\"action\":\"save\",\"x\":\"" + new string('x', 8200) + "\"}").StatusCode == 413, "dashboard layout: a body over 8192 characters is 413");
+            var store = Fetch(page, "GET", "/api/store");
+            Check(store.StatusCode == 200 && store.Body.Contains("Cement"), "demo API: a read is answered from qa-fixtures.json");
+            Check(Fetch(page, "GET", "/api/messages").StatusCode == 403, "demo API: a path with no fixture is 403");
+            var write = Fetch(page, "POST", "/api/store", "{\"item\":\"x\"}");
+            Check(write.StatusCode == 403 && write.Body.Contains("DEMO DATA"), "demo API: a write is refused");
+            Post(page, Message("action", "sessionExpired"));
+            Check(Wait(() => Equals(desk.State["signedIn"], false)), "page context: sessionExpired signs out");
+            Check(Fetch(page, "GET", Local + "/desktop/bootstrap").StatusCode == 401 && Fetch(page, "GET", Local + "/desktop/dashboard-context").StatusCode == 401, "page context: after expiry both answer 401");
+        }
+    }
+
+    private static void ReadOnlyPreviewOffline() {
+        using (var desk = new Desk(true, null, null, true)) {
+            desk.Send(Message("action", "open", "path", "/store/overview", "label", "Store Overview"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/store/overview"), "read-only preview: a module opens");
+            var write = Fetch(desk.Pane(0), "POST", "/api/store", "{\"item\":\"x\"}");
+            Check(write.StatusCode == 403 && write.Body.Contains("read-only"), "read-only preview: a write is refused");
+            Check(Fetch(desk.Pane(0), "POST", "/desktop/dwp-draft", "{\"action\":\"clear\"}").StatusCode == 403, "read-only preview: drafts are refused");
+        }
+    }
+
+    private static void InstalledFilesAndDiagnostics() {
+        var smoke = Path.Combine(Path.GetTempPath(), "DESKTOP-SMOKE-" + Guid.NewGuid().ToString("N") + ".json");
+        using (var desk = new Desk(true, smoke)) {
+            Check(desk.Shell.DocumentText.Contains("<head><script>window.__PRIRIZO_APPEARANCE__={"), "installed files: HTML gets the appearance in its head");
+            desk.Send(Message("action", "open", "path", "/messages", "label", "Mailbox"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).DocumentText.Contains("moduleReady")), "installed files: an extensionless route gets module.html");
+            Check(Fetch(desk.Pane(0), "GET", "/missing.js").StatusCode == 404, "installed files: a missing file is 404");
+            Check(Fetch(desk.Pane(0), "GET", "/assets-site/..%2f..%2fProgram.exe.config").StatusCode == 403, "installed files: a path that leaves web/ is 403");
+            Check(Fetch(desk.Pane(0), "GET", "https://other.example/data.json").StatusCode == 403, "installed files: another host is blocked");
+            var diagnostics = Parse(File.ReadAllText(smoke));
+            Check(Equals(diagnostics["signedIn"], true) && ((object[])diagnostics["panes"])[0].Equals("/messages"), "diagnostics: DESKTOP-SMOKE.json holds the session and the panes");
+        }
+        File.Delete(smoke);
+    }
+
     [STAThread]
     private static int Main() {
+        WatchDialogs();
         try {
             OfflineStart();
+            Modules();
+            Appearance();
+            AccountPanelOffline();
+            PageContextAndLayout();
+            ReadOnlyPreviewOffline();
+            InstalledFilesAndDiagnostics();
         } catch (Exception ex) {
             Console.WriteLine("FAILED: " + ex.Message);
             Console.WriteLine(passed + " passed, 1 failed");
