@@ -40,8 +40,12 @@ internal static class Tests {
     }
 
     private static T Await<T>(Task<T> task) {
-        if (!Wait(() => task.IsCompleted)) throw new Exception("the page's request never finished");
+        Await((Task)task);
         return task.GetAwaiter().GetResult();
+    }
+    private static void Await(Task task) {
+        if (!Wait(() => task.IsCompleted)) throw new Exception("a request never finished");
+        task.GetAwaiter().GetResult();
     }
 
     private static T Field<T>(object target, string name) {
@@ -115,7 +119,9 @@ internal static class Tests {
         timer.Tick += (s, e) => {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !answered.Contains(f)).ToArray()) {
                 answered.Add(form); captions.Add(form.Text);
-                if (answer != null) answer(form); else form.Close();
+                var reply = answer;
+                // Answered after this tick ends, so that a dialog that the answer opens is answered too.
+                form.BeginInvoke(new Action(() => { if (reply != null) reply(form); else form.Close(); }));
             }
         };
         timer.Start();
@@ -264,6 +270,121 @@ internal static class Tests {
         File.Delete(smoke);
     }
 
+    /// <summary>
+    /// Signs in through the shell's login and the sign-in dialog, as a person does.
+    /// </summary>
+    private static void SignIn(Desk desk, string username, string password) {
+        answer = form => { if (form is LoginDialog) Fill(form, username, password); else form.Close(); };
+        desk.Send(Message("action", "login"));
+        Wait(() => !Field<bool>(desk.Client, "loginOpen"));
+        answer = null;
+    }
+    private static void Fill(Form dialog, string username, string password) {
+        dialog.Controls.Find("Username", true)[0].Text = username;
+        dialog.Controls.Find("Password", true)[0].Text = password;
+        Click(dialog, "Sign in");
+    }
+
+    private static void SignInJobs() {
+        using (var desk = new Desk(false)) {
+            Check(Equals(desk.State["signedIn"], false), "sign in: a live start is signed out");
+            SignIn(desk, "engineer", "wrong-password");
+            Check(Equals(desk.State["signedIn"], false) && (string)desk.State["error"] == "The username or password was not accepted.", "sign in: a wrong password is refused");
+            bool stayedOpen = false;
+            answer = form => { if (form is LoginDialog) { Fill(form, "engineer", ""); stayedOpen = form.Visible; form.DialogResult = DialogResult.Cancel; } else form.Close(); };
+            desk.Send(Message("action", "login"));
+            answer = null;
+            Check(stayedOpen && captions.Contains(""), "sign in: an empty password keeps the dialog open with a message");
+            SignIn(desk, "engineer", "orbit-engineer-1");
+            Check(Equals(desk.State["signedIn"], true) && (string)desk.State["name"] == "Amira Haddad" && ((object[])desk.State["menus"]).Length == 8, "sign in: the state has the account's name and menus");
+            int requests = desk.Backend.ApiRequests;
+            desk.Send(Message("action", "refresh"));
+            Check(Wait(() => desk.Backend.ApiRequests == requests + 3) && Equals(desk.State["signedIn"], true) && (string)desk.State["error"] == "", "refresh: re-reads the account's authority and keeps the session");
+            var panel = AccountPanel(desk);
+            Check(panel != null && DesktopPolicy.String(DesktopPolicy.Object(desk.Backend.Bootstrap["profile"]), "displayName") == "Amira Haddad", "account panel: accountMenu re-reads the full name and opens the panel");
+            Post(panel, Message("action", "accountNavigate", "path", "/id-card"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/id-card"), "account panel: accountNavigate opens /id-card in the pane");
+            panel = AccountPanel(desk);
+            Post(panel, Message("action", "accountLogout"));
+            Check(Wait(() => Equals(desk.State["signedIn"], false)) && !desk.Panes[0].Open, "account panel: accountLogout signs out");
+            desk.Send(Message("action", "refresh"));
+            Check(captions.Last().Contains("Sign in"), "refresh: signed out, it opens sign-in");
+        }
+    }
+
+    private static void LoginFile() {
+        var file = Path.GetTempFileName();
+        File.WriteAllLines(file, new[] { "admin", "orbit-admin-1" });
+        using (var desk = new Desk(false, null, file)) {
+            Check(Wait(() => Equals(desk.State["signedIn"], true)) && (string)desk.State["name"] == "Jonas Weber", "login file: signs in at start");
+            desk.Send(Message("action", "open", "path", "/p/951cf4a7", "label", "Admin Control"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/admin/control" && Field<List<object>>(desk.Client, "timings").Any(t => t.ToString().Contains("adminMenuChecked"))), "privileged route: the admin link lands on /admin/control after the check");
+        }
+        File.WriteAllLines(file, new[] { "admin" });
+        using (var desk = new Desk(false, null, file)) {
+            Check(Wait(() => (string)desk.State["error"] == "The selected credential pair is incomplete.") && Equals(desk.State["signedIn"], false), "login file: an incomplete file leaves it signed out with its error");
+        }
+        File.Delete(file);
+    }
+
+    private static void SignOutAndExpiry() {
+        var smoke = Path.GetTempFileName();
+        using (var desk = new Desk(false, smoke)) {
+            SignIn(desk, "engineer", "orbit-engineer-1");
+            desk.Send(Message("action", "open", "path", "/store", "label", "Store"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/store") && Fetch(desk.Pane(0), "GET", "/api/store").StatusCode == 200, "sign out: a cached read first");
+            var cache = Path.Combine(AppData(""), "ProtectedDataCache");
+            Check(Directory.GetFiles(cache, "*.bin").Length > 0, "sign out: the read was kept in the protected cache");
+            desk.Send(Message("action", "logout"));
+            Check(Equals(desk.State["signedIn"], false) && Directory.GetFiles(cache, "*.bin").Length == 0 && captions.Last().Contains("Sign in"), "sign out: signed out at once, cache emptied, sign-in opened");
+            Check(Wait(() => File.ReadAllText(smoke).Contains("\"proofLastSignOut\":\"confirmed\"")), "sign out: the portal confirmed the end of the session");
+            SignIn(desk, "engineer", "orbit-engineer-1");
+            desk.Send(Message("action", "open", "path", "/store", "label", "Store"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/store"), "expiry: a module is open");
+            Post(desk.Pane(0), Message("action", "sessionExpired"));
+            Check(Wait(() => Equals(desk.State["signedIn"], false) && desk.Pane(0).Source == Local + "/blank.html") && !desk.Panes[0].Open, "expiry: a page's sessionExpired signs out and locks the panes");
+        }
+        File.Delete(smoke);
+    }
+
+    /// <summary>
+    /// A portal whose answers the test writes, for what the stand-in's data can't show.
+    /// </summary>
+    private sealed class Portal : System.Net.Http.HttpMessageHandler {
+        internal Func<string, string> Answer;
+        protected override Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpRequestMessage request, CancellationToken token) {
+            var path = request.RequestUri.PathAndQuery;
+            var response = new System.Net.Http.HttpResponseMessage(path == "/api/auth/login" ? System.Net.HttpStatusCode.SeeOther : System.Net.HttpStatusCode.OK);
+            var text = Answer(path);
+            if (text == null) response.StatusCode = System.Net.HttpStatusCode.Unauthorized;
+            else response.Content = new System.Net.Http.StringContent(text, System.Text.Encoding.UTF8, "application/json");
+            return Task.FromResult(response);
+        }
+    }
+
+    private static void IdentityRules() {
+        var root = Path.Combine(Path.GetTempPath(), "ORBIT-IDENTITY-" + Guid.NewGuid().ToString("N"));
+        const string admin = "{\"actorId\":\"a\",\"admin\":true,\"menus\":[{\"href\":\"/p/951cf4a7\"}]}";
+        var portal = new Portal { Answer = path => path == "/api/profile" ? "{\"actorId\":\"b\"}" : admin };
+        using (var backend = new Backend(root, false, () => new System.Net.Http.HttpClient(portal))) {
+            bool refused = false;
+            try { Await(backend.Login("someone", "secret")); } catch (InvalidOperationException) { refused = true; }
+            Check(refused && !backend.SignedIn, "identity rules: profile, preferences and theme naming different actors is refused");
+            portal.Answer = path => admin;
+            Await(backend.Login("someone", "secret"));
+            backend.Cache.Put(backend.Actor, backend.Authority, "/api/store", new byte[] { 1 });
+            portal.Answer = path => "{\"actorId\":\"a\",\"menus\":[{\"href\":\"/store\"}]}";
+            Await(backend.RefreshNavigationAuthority());
+            Check(Equals(DesktopPolicy.Object(backend.Bootstrap["theme"])["admin"], false) && Directory.GetFiles(root, "*.bin").Length == 0, "identity rules: losing the admin link turns admin off and empties the cache");
+            bool expired = false;
+            backend.Expired += () => expired = true;
+            portal.Answer = path => null;
+            try { Await(backend.RefreshAuthority()); } catch (InvalidOperationException) { }
+            Check(expired && !backend.SignedIn, "expiry: a portal 401 to an authority read ends the session");
+        }
+        Directory.Delete(root, true);
+    }
+
     [STAThread]
     private static int Main() {
         WatchDialogs();
@@ -275,6 +396,10 @@ internal static class Tests {
             PageContextAndLayout();
             ReadOnlyPreviewOffline();
             InstalledFilesAndDiagnostics();
+            IdentityRules();
+            SignInJobs();
+            LoginFile();
+            SignOutAndExpiry();
         } catch (Exception ex) {
             Console.WriteLine("FAILED: " + ex.Message);
             Console.WriteLine(passed + " passed, 1 failed");

@@ -61,7 +61,14 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             var text = Regex.Replace(CoreWebView2.DocumentText ?? "", "<(script|style)[^>]*>.*?</\\1>", " ", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             text = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(text, "<[^>]*>", " "), "\\s+", " ")).Trim();
-            display.Text = CoreWebView2.Source + "\r\n\r\n" + text + "\r\n\r\nLast messages received:\r\n" + string.Join("\r\n", CoreWebView2.ReceivedMessages.Skip(Math.Max(0, CoreWebView2.ReceivedMessages.Count - 20))) + (lastAnswer.Length > 0 ? "\r\n\r\nConsole:\r\n" + lastAnswer : "");
+            // Kept short: a text box that holds much text is slow to lay out.
+            var messages = CoreWebView2.ReceivedMessages.Skip(Math.Max(0, CoreWebView2.ReceivedMessages.Count - 5)).Select(m => Cut(m, 400));
+            display.Text = CoreWebView2.Source + "\r\n\r\n" + Cut(text, 2000) + "\r\n\r\nLast messages received:\r\n" + string.Join("\r\n", messages) + (lastAnswer.Length > 0 ? "\r\n\r\nConsole:\r\n" + Cut(lastAnswer, 2000) : "");
+        }
+
+        private static string Cut(string text, int length)
+        {
+            return text.Length <= length ? text : text.Substring(0, length) + "…";
         }
     }
 }
