@@ -220,6 +220,8 @@ internal static class Tests {
 
     private static void PageContextAndLayout() {
         using (var desk = new Desk(true)) {
+            desk.Send(Message("action", "web"));
+            Check((string)desk.State["error"] == "Web Preview is disabled in offline QA.", "links: the web action is refused in the demo");
             desk.Send(Message("action", "open", "path", "/workspace", "label", "Dashboard"));
             Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/workspace"), "page context: the dashboard opens");
             var page = desk.Pane(0);
@@ -385,11 +387,124 @@ internal static class Tests {
         Directory.Delete(root, true);
     }
 
+    private static Desk Live(string username, string password, bool readOnly = false, string diagnostics = null) {
+        var desk = new Desk(false, diagnostics, null, readOnly);
+        SignIn(desk, username, password);
+        desk.Send(Message("action", "open", "path", "/store", "label", "Store"));
+        if (!Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/store")) throw new Exception("live: the store module never opened");
+        return desk;
+    }
+
+    private static void PortalApi() {
+        var smoke = Path.GetTempFileName();
+        using (var desk = Live("engineer", "orbit-engineer-1", false, smoke)) {
+            var page = desk.Pane(0);
+            int requests = desk.Backend.ApiRequests;
+            var store = Fetch(page, "GET", "/api/store");
+            Check(store.StatusCode == 200 && store.Body.Contains("Cement 50 kg") && desk.Backend.ApiRequests == requests + 1, "portal API: a read reaches the portal and answers the account's rows");
+            var cache = Directory.GetFiles(Path.Combine(AppData(""), "ProtectedDataCache"), "*.bin");
+            Check(cache.Length == 1 && !File.ReadAllText(cache[0]).Contains("Cement"), "portal API: the read is kept encrypted in the protected cache");
+            var write = Fetch(page, "POST", "/api/store", "{\"item\":\"Sand\",\"quantity\":12}", new Dictionary<string, string> { { "Content-Type", "application/json" } });
+            Check(write.StatusCode == 200 && write.Body.Contains("Sand") && desk.Backend.ApiRequests == requests + 5 && File.ReadAllText(smoke).Contains("\"proofMutations\":1"), "portal API: a write re-reads authority, reaches the portal and counts as a mutation");
+            const string reader = "{\"action\":\"fetchDashboard\"}";
+            Check(Fetch(page, "POST", "/api/reader", reader).Body.Contains("invoice-1102.pdf"), "portal API: the first dashboard read is answered in full");
+            var again = Parse(Fetch(page, "POST", "/api/reader", reader).Body);
+            Check(Equals(again["desktopSourceRevalidated"], true) && ((object[])again["transactions"]).Length == 1, "portal API: an unchanged dashboard is merged from the cache");
+            Check(Fetch(page, "GET", "/api/store", null, new Dictionary<string, string> { { "X-Orbit-Actor", "someone-else" } }).StatusCode == 409, "portal API: a request for another actor is 409");
+            Check(Fetch(page, "GET", "/api/theme").StatusCode == 200 && !File.ReadAllText(smoke).Contains("\"error\":"), "portal API: an uncached read passes");
+            desk.Send(Message("action", "clearCache"));
+            Check(Directory.GetFiles(Path.Combine(AppData(""), "ProtectedDataCache"), "*.bin").Length == 0 && ((string)desk.State["error"]).StartsWith("Local data cache cleared"), "clear cache: the protected cache is emptied and the state says so");
+            var portalClient = Field<System.Net.Http.HttpClient>(desk.Backend, "client");
+            Await(portalClient.PostAsync("https://portal.example/api/auth/logout", new System.Net.Http.StringContent("")));
+            Check(Fetch(page, "GET", "/api/store").StatusCode == 401 && Wait(() => Equals(desk.State["signedIn"], false)), "portal API: a session the portal ended answers 401 and signs out");
+        }
+        File.Delete(smoke);
+        using (var desk = Live("engineer", "orbit-engineer-1", true)) {
+            int requests = desk.Backend.ApiRequests;
+            Check(Fetch(desk.Pane(0), "POST", "/api/store", "{\"item\":\"x\"}").StatusCode == 403 && desk.Backend.ApiRequests == requests, "read-only preview: a write is refused before the portal");
+            Check(Fetch(desk.Pane(0), "POST", "/api/reader", "{\"action\":\"fetchDashboard\"}").StatusCode == 200, "read-only preview: a dashboard read passes");
+        }
+    }
+
+    private static void DwpDrafts() {
+        using (var desk = Live("engineer", "orbit-engineer-1")) {
+            var page = desk.Pane(0);
+            var headers = new Dictionary<string, string> { { "X-PRIRIZO-Draft-Actor", desk.Backend.Actor }, { "X-PRIRIZO-Draft-Generation", desk.Backend.Generation.ToString() } };
+            const string save = "{\"action\":\"save\",\"draft\":\"{\\\"works\\\":[\\\"Slab formwork\\\"],\\\"note\\\":\\\"level 3\\\"}\"}";
+            Check(Fetch(page, "POST", "/desktop/dwp-draft", save, headers).StatusCode == 403, "DWP drafts: refused before the portal grants canSubmit");
+            Check(Fetch(page, "GET", "/api/daily-working-progress").StatusCode == 200 && Fetch(page, "POST", "/desktop/dwp-draft", save, headers).StatusCode == 200, "DWP drafts: saved once the portal granted canSubmit");
+            Check(Parse(Fetch(page, "GET", "/desktop/dwp-draft", null, headers).Body)["draft"].Equals("{\"works\":[\"Slab formwork\"],\"note\":\"level 3\"}"), "DWP drafts: restore gives the same draft back");
+            var file = Directory.GetFiles(Path.Combine(AppData(""), "DwpDrafts"), "*.bin").Single();
+            Check(!File.ReadAllText(file).Contains("Slab"), "DWP drafts: the draft on disk is encrypted");
+            Check(Fetch(page, "POST", "/desktop/dwp-draft", save.Replace("note", "other"), headers).StatusCode != 200, "DWP drafts: an invalid draft is refused");
+            var wrong = new Dictionary<string, string>(headers) { ["X-PRIRIZO-Draft-Generation"] = "99" };
+            Check(Fetch(page, "GET", "/desktop/dwp-draft", null, wrong).StatusCode == 403, "DWP drafts: a wrong generation is 403");
+            Check(Fetch(page, "POST", "/desktop/dwp-draft", "{\"action\":\"clear\"}", headers).StatusCode == 200 && !File.Exists(file), "DWP drafts: clear removes it");
+            const string media = "/api/daily-working-progress/media";
+            var id = Guid.NewGuid().ToString("D");
+            var upload = Fetch(page, "POST", media, "PHOTO", new Dictionary<string, string> { { "X-DWP-Upload-ID", id }, { "X-DWP-Name", "site.jpg" } });
+            Check(upload.StatusCode == 200 && upload.Body.Contains(id) && upload.Body.Contains("site.jpg") && upload.Body.Contains("\"size\":5"), "DWP media: an upload reaches the portal with its id and name");
+            Check(Fetch(page, "POST", media, "PHOTO", new Dictionary<string, string> { { "X-DWP-Upload-ID", "not-a-guid" }, { "X-DWP-Name", "site.jpg" } }).StatusCode == 400, "DWP media: an id that is not a GUID is not passed on");
+        }
+        using (var desk = Live("storekeeper", "orbit-store-1")) {
+            var headers = new Dictionary<string, string> { { "X-PRIRIZO-Draft-Actor", desk.Backend.Actor }, { "X-PRIRIZO-Draft-Generation", desk.Backend.Generation.ToString() } };
+            Check(Fetch(desk.Pane(0), "GET", "/api/daily-working-progress").StatusCode == 403 && Fetch(desk.Pane(0), "POST", "/desktop/dwp-draft", "{\"action\":\"clear\"}", headers).StatusCode == 403, "DWP drafts: an account the portal refuses has no drafts");
+        }
+    }
+
+    private static void WindowsDownloadsPermissionsLinks() {
+        using (var desk = Live("engineer", "orbit-engineer-1")) {
+            var page = desk.Pane(0);
+            Await(page.OpenWindowFromPage("about:blank"));
+            var popups = Field<List<Form>>(desk.Client, "popups");
+            Check(popups.Count == 1 && Wait(() => ((WebView2)popups[0].Controls[0]).CoreWebView2.Source == "about:blank"), "new windows: about:blank opens a document popup");
+            popups[0].Close();
+            Await(page.OpenWindowFromPage("/overview"));
+            Check(Wait(() => page.Source == Local + "/overview"), "new windows: a local route opens in the pane");
+            var download = Await(page.DownloadFromPage("/dashboard-catalog.json"));
+            var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "dashboard-catalog.json");
+            Check(download.State == CoreWebView2DownloadState.Completed && download.ResultFilePath == saved && File.ReadAllText(saved).Contains("standard.present-stock"), "downloads: saved to Documents under its own name");
+            File.Delete(saved);
+            int asked = captions.Count;
+            Check(page.RequestPermissionFromPage(CoreWebView2PermissionKind.Camera) == CoreWebView2PermissionState.Deny && captions.Count == asked + 1 && captions.Last() == "PRIRIZO ORBIT permission", "permissions: camera is asked, and No denies it");
+            Check(page.RequestPermissionFromPage(CoreWebView2PermissionKind.Notifications) == CoreWebView2PermissionState.Deny && captions.Count == asked + 1, "permissions: another kind is denied without asking");
+            // Mono on Linux can't hand a URL to the system's opener, so the link is followed up to the
+            // question, which is answered No.
+            Post(page, Message("action", "external", "url", "https://example.org/guide"));
+            Post(page, Message("action", "external", "url", "http://example.org/plain"));
+            Check(captions.Count == asked + 2 && captions.Last() == "External link", "links: an https link asks before it opens, another is not offered");
+            desk.Send(Message("action", "open", "path", "/agent", "label", "Voice Agent"));
+            Check(Wait(() => page.Source == Local + "/agent"), "voice: the agent page opens");
+            Check(Fetch(page, "GET", "/agent").Headers.Contains(DesktopVoicePolicy.Endpoint) && !Fetch(page, "GET", "/store").Headers.Contains(DesktopVoicePolicy.Endpoint), "voice: only the signed-in agent page's policy names the endpoint");
+            Check(Fetch(page, "GET", DesktopVoicePolicy.Endpoint + "?access_token=abc") == null, "voice: the agent page's handshake passes");
+            Check(Fetch(page, "GET", DesktopVoicePolicy.Endpoint + "?access_token=abc&key=x").StatusCode == 403, "voice: a handshake with another parameter is blocked");
+            desk.Send(Message("action", "logout"));
+            Check(Await(page.OpenWindowFromPage("about:blank")).NewWindow == null && popups.Count == 0, "new windows: signed out, window.open does nothing");
+            Check(Await(page.DownloadFromPage("/dashboard-catalog.json")).State == CoreWebView2DownloadState.Interrupted, "downloads: a download signed out is cancelled");
+        }
+        using (var desk = new Desk(true)) {
+            desk.Send(Message("action", "web"));
+            Check((string)desk.State["error"] == "Web Preview is disabled in offline QA.", "links: the web action is refused in the demo");
+            desk.Send(Message("action", "open", "path", "/workspace", "label", "Dashboard"));
+            Check(Wait(() => desk.Pane(0) != null && desk.Pane(0).Source == Local + "/workspace") && desk.Pane(0).RequestPermissionFromPage(CoreWebView2PermissionKind.Camera) == CoreWebView2PermissionState.Deny, "permissions: every request is denied in the demo");
+            Check(!Fetch(desk.Pane(0), "GET", "/agent").Headers.Contains(DesktopVoicePolicy.Endpoint), "voice: no endpoint in the demo");
+        }
+    }
+
+    private static void OneWindowPerMode() {
+        using (var running = new Mutex(true, "Local\\PRIRIZO_ORBIT_RESPONSIVE_DESKTOP_QA")) {
+            int asked = captions.Count;
+            var main = typeof(DesktopClient).Assembly.GetType("Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            Check((int)main.Invoke(null, new object[] { new[] { "--qa" } }) == 0 && captions.Count == asked + 1 && Application.OpenForms.OfType<DesktopClient>().Count() == 0, "one window per mode: a second start in the same mode says so and exits 0");
+        }
+    }
+
     [STAThread]
     private static int Main() {
         WatchDialogs();
         try {
             OfflineStart();
+            OneWindowPerMode();
             Modules();
             Appearance();
             AccountPanelOffline();
@@ -400,6 +515,9 @@ internal static class Tests {
             SignInJobs();
             LoginFile();
             SignOutAndExpiry();
+            PortalApi();
+            DwpDrafts();
+            WindowsDownloadsPermissionsLinks();
         } catch (Exception ex) {
             Console.WriteLine("FAILED: " + ex.Message);
             Console.WriteLine(passed + " passed, 1 failed");
