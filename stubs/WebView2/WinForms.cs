@@ -16,7 +16,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly TextBox display = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
+        private readonly Label display = new Label { Dock = DockStyle.Fill, Padding = new Padding(6) };
         private readonly TextBox console = new TextBox { Dock = DockStyle.Bottom };
         private string lastAnswer = "";
 
@@ -61,7 +61,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             var text = Regex.Replace(CoreWebView2.DocumentText ?? "", "<(script|style)[^>]*>.*?</\\1>", " ", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             text = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(text, "<[^>]*>", " "), "\\s+", " ")).Trim();
-            // Kept short: a text box that holds much text is slow to lay out.
+            // Kept short: a control that holds much text is slow to lay out.
             var messages = CoreWebView2.ReceivedMessages.Skip(Math.Max(0, CoreWebView2.ReceivedMessages.Count - 5)).Select(m => Cut(m, 400));
             display.Text = CoreWebView2.Source + "\r\n\r\n" + Cut(text, 2000) + "\r\n\r\nLast messages received:\r\n" + string.Join("\r\n", messages) + (lastAnswer.Length > 0 ? "\r\n\r\nConsole:\r\n" + Cut(lastAnswer, 2000) : "");
         }
