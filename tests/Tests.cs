@@ -448,7 +448,9 @@ internal static class Tests {
         }
         using (var desk = Live("storekeeper", "orbit-store-1")) {
             var headers = new Dictionary<string, string> { { "X-PRIRIZO-Draft-Actor", desk.Backend.Actor }, { "X-PRIRIZO-Draft-Generation", desk.Backend.Generation.ToString() } };
+            Check(Fetch(desk.Pane(0), "GET", "/api/store").StatusCode == 200 && Directory.GetFiles(Path.Combine(AppData(""), "ProtectedDataCache"), "*.bin").Length > 0, "portal API: the storekeeper's read is cached");
             Check(Fetch(desk.Pane(0), "GET", "/api/daily-working-progress").StatusCode == 403 && Fetch(desk.Pane(0), "POST", "/desktop/dwp-draft", "{\"action\":\"clear\"}", headers).StatusCode == 403, "DWP drafts: an account the portal refuses has no drafts");
+            Check(Directory.GetFiles(Path.Combine(AppData(""), "ProtectedDataCache"), "*.bin").Length == 0, "portal API: a 403 from the portal empties the cache");
         }
     }
 
