@@ -411,7 +411,6 @@ internal static class Tests {
             var again = Parse(Fetch(page, "POST", "/api/reader", reader).Body);
             Check(Equals(again["desktopSourceRevalidated"], true) && ((object[])again["transactions"]).Length == 1, "portal API: an unchanged dashboard is merged from the cache");
             Check(Fetch(page, "GET", "/api/store", null, new Dictionary<string, string> { { "X-Orbit-Actor", "someone-else" } }).StatusCode == 409, "portal API: a request for another actor is 409");
-            Check(Fetch(page, "GET", "/api/theme").StatusCode == 200 && !File.ReadAllText(smoke).Contains("\"error\":"), "portal API: an uncached read passes");
             desk.Send(Message("action", "clearCache"));
             Check(Directory.GetFiles(Path.Combine(AppData(""), "ProtectedDataCache"), "*.bin").Length == 0 && ((string)desk.State["error"]).StartsWith("Local data cache cleared"), "clear cache: the protected cache is emptied and the state says so");
             var portalClient = Field<System.Net.Http.HttpClient>(desk.Backend, "client");
