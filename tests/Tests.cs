@@ -131,7 +131,7 @@ internal static class Tests {
     /// Clicks the dialog's button whose text holds the word.
     /// </summary>
     private static void Click(Form form, string word) {
-        foreach (var control in form.Controls.Find("Submit", true).Concat(All(form)).OfType<Button>())
+        foreach (var control in All(form).OfType<Button>())
             if (control.Text.Replace("&", "").Contains(word)) { control.PerformClick(); return; }
         form.Close();
     }

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -131,7 +130,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         public bool IsSuccess { get; internal set; }
         public ulong NavigationId { get; internal set; }
-        public int HttpStatusCode { get; internal set; }
     }
 
     public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -159,7 +157,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2DownloadOperation
     {
-        public string Uri { get; internal set; }
         public string ResultFilePath { get; internal set; }
         public CoreWebView2DownloadState State { get; internal set; }
         public event EventHandler<object> StateChanged;
@@ -298,7 +295,7 @@ namespace Microsoft.Web.WebView2.Core
             var target = new Uri(new Uri(Source), url);
             var response = await Request("GET", target.AbsoluteUri, null, null, CoreWebView2WebResourceContext.Document, true);
             if (response == null) return null;
-            var operation = new CoreWebView2DownloadOperation { Uri = target.AbsoluteUri };
+            var operation = new CoreWebView2DownloadOperation();
             var args = new CoreWebView2DownloadStartingEventArgs { DownloadOperation = operation, ResultFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", Path.GetFileName(target.AbsolutePath)) };
             if (DownloadStarting != null) DownloadStarting(this, args);
             operation.ResultFilePath = args.ResultFilePath;
@@ -322,7 +319,7 @@ namespace Microsoft.Web.WebView2.Core
             bool loaded = !starting.Cancel && id == lastNavigation && (uri == "about:blank" || response != null);
             if (loaded) { Source = uri; DocumentText = response == null ? "" : response.Body; Notify(); }
             int status = response == null ? 0 : response.StatusCode;
-            if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { NavigationId = id, IsSuccess = loaded && (response == null || (status >= 200 && status < 300)), HttpStatusCode = status });
+            if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { NavigationId = id, IsSuccess = loaded && (response == null || (status >= 200 && status < 300)) });
         }
 
         private async Task<CoreWebView2WebResourceResponse> Request(string method, string uri, byte[] body, IDictionary<string, string> headers, CoreWebView2WebResourceContext context, bool keepContent = false)
