@@ -76,7 +76,7 @@ internal static class NativeTests {
             foreach (string url in externalUrls) Check(!DesktopPolicy.LocalUrl(url), "reject other surface");
             string[] allowed = new string[] { "/api/store", "/api/messages?id=known", "/api/fuel-center?month=2026-10" };
             foreach (string path in allowed) Check(DesktopPolicy.ApiPath(path), "API allow");
-            string[] escapes = new string[] { "/workspace", "//evil/api/store", "/api/../admin", "/api/%2e%2e/admin", "/api/auth/login", "/api/auth/logout", "/api/workspace-shell", "/api\\store", "https://ops.example/api/store" };
+            string[] escapes = new string[] { "/workspace", "//evil/api/store", "/api/../admin", "/api/%2e%2e/admin", "/api/store%3F/../auth/logout", "/api/auth/login", "/api/auth/logout", "/api/workspace-shell", "/api\\store", "https://ops.example/api/store" };
             foreach (string path in escapes) Check(!DesktopPolicy.ApiPath(path), "reject API escape or HTML/auth route");
             Check(DesktopPolicy.RecordReportRead("/api/attendance?action=records", "POST"), "attendance filtered reports are reads");
             Check(DesktopPolicy.RecordReportRead("/api/leave?view=team&action=records", "POST"), "leave filtered reports are reads");

@@ -60,9 +60,9 @@ internal sealed class DesktopClient:Form{
   // Only top-level document requests go through the filter here; every URL pattern is matched.
   c.AddWebResourceRequestedFilter("*",CoreWebView2WebResourceContext.All,CoreWebView2WebResourceRequestSourceKinds.Document);
   c.WebResourceRequested+=Resource;
-  // Shell may only show responsive.html; panes and popups may show blank.html, or safe paths once
-  // signed in. All other navigations are cancelled.
-  c.NavigationStarting+=(s,e)=>{if(e.Uri=="about:blank")return;if(!DesktopPolicy.LocalUrl(e.Uri)){e.Cancel=true;blocked++;return;}var u=new Uri(e.Uri);if(u.AbsolutePath=="/responsive.html"&&chrome)return;if(!chrome&&(u.AbsolutePath=="/blank.html"||(backend.SignedIn&&DesktopPolicy.SafePath(u.PathAndQuery))))return;e.Cancel=true;};
+  // Shell may only show responsive.html; panes and popups may show blank.html, or safe paths and
+  // local blob documents once signed in. All other navigations are cancelled.
+  c.NavigationStarting+=(s,e)=>{if(e.Uri=="about:blank"||(!chrome&&backend.SignedIn&&e.Uri.StartsWith("blob:"+DesktopPolicy.Local+"/")))return;if(!DesktopPolicy.LocalUrl(e.Uri)){e.Cancel=true;blocked++;return;}var u=new Uri(e.Uri);if(u.AbsolutePath=="/responsive.html"&&chrome)return;if(!chrome&&(u.AbsolutePath=="/blank.html"||(backend.SignedIn&&DesktopPolicy.SafePath(u.PathAndQuery))))return;e.Cancel=true;};
   // A new pane navigation resets its filter state and cancels reads started by the previous page
   // in that pane.
   if(!chrome)c.NavigationStarting+=(s,e)=>{if(e.Cancel)return;var pane=panes.FirstOrDefault(p=>p.View==view);if(pane!=null){pane.LoadingNavigationId=e.NavigationId;pane.Loading=true;LayoutPanes();pane.FilterAvailable=false;pane.FilterExpanded=false;State();pane.Reads.Cancel();pane.Reads.Dispose();pane.Reads=new CancellationTokenSource();}};

@@ -34,9 +34,9 @@ internal static class DesktopPolicy
         if (string.IsNullOrEmpty(input) || !input.StartsWith("/") || input.StartsWith("//")) return false;
         var decoded = Uri.UnescapeDataString(input);
         if (decoded.Contains("\\") || decoded.Any(char.IsControl)) return false;
-        // The query is removed before the segment check, so "." or ".." in query values is
-        // allowed. Encoded slashes were decoded above and are checked as segments.
-        var path = decoded.Split('?')[0];
+        // The query is removed at its raw "?" before the segment check, so "." or ".." in query
+        // values is allowed. Encoded slashes and question marks are decoded and checked as segments.
+        var path = Uri.UnescapeDataString(input.Split('?')[0]);
         return !path.Split('/').Any(x => x == ".." || x == ".");
     }
 

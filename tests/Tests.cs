@@ -460,6 +460,10 @@ internal static class Tests {
             var popups = Field<List<Form>>(desk.Client, "popups");
             Check(popups.Count == 1 && Wait(() => ((WebView2)popups[0].Controls[0]).CoreWebView2.Source == "about:blank"), "new windows: about:blank opens a document popup");
             popups[0].Close();
+            var blob = "blob:" + Local + "/5d0c2f9e-7b1a-4c3e-9f60-2a8b1e4d7c10";
+            Await(page.OpenWindowFromPage(blob));
+            Check(popups.Count == 1 && Wait(() => ((WebView2)popups[0].Controls[0]).CoreWebView2.Source == blob), "new windows: a generated blob document shows in its popup");
+            popups[0].Close();
             Await(page.OpenWindowFromPage("/overview"));
             Check(Wait(() => page.Source == Local + "/overview"), "new windows: a local route opens in the pane");
             var download = Await(page.DownloadFromPage("/dashboard-catalog.json"));

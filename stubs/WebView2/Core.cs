@@ -314,9 +314,12 @@ namespace Microsoft.Web.WebView2.Core
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri, NavigationId = id };
             if (NavigationStarting != null) NavigationStarting(this, starting);
             CoreWebView2WebResourceResponse response = null;
-            if (!starting.Cancel && uri != "about:blank") response = await Request("GET", uri, null, null, CoreWebView2WebResourceContext.Document);
+            // A blob's content lives in the script that made it, and no script runs here, so a blob
+            // document loads empty, the way about:blank does.
+            bool empty = uri == "about:blank" || uri.StartsWith("blob:");
+            if (!starting.Cancel && !empty) response = await Request("GET", uri, null, null, CoreWebView2WebResourceContext.Document);
             // A navigation that was cancelled, stopped, overtaken or not answered loads nothing.
-            bool loaded = !starting.Cancel && id == lastNavigation && (uri == "about:blank" || response != null);
+            bool loaded = !starting.Cancel && id == lastNavigation && (empty || response != null);
             if (loaded) { Source = uri; DocumentText = response == null ? "" : response.Body; Notify(); }
             int status = response == null ? 0 : response.StatusCode;
             if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { NavigationId = id, IsSuccess = loaded && (response == null || (status >= 200 && status < 300)) });
