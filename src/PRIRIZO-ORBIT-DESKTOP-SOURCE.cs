@@ -448,7 +448,7 @@ internal sealed class DesktopClient:Form{
     if(local=="/desktop/dashboard-context" || local=="/desktop/dashboard-layout"){
     // Context is GET only; layout also accepts POST. Both refresh navigation authority first when
     // signed in; signed out, or a generation change in between, returns 401.
-    if(local.EndsWith("-context")&&method!="GET"||local.EndsWith("-layout")&&method!="GET"&&method!="POST"){Reply(e,405,"application/json","{\"error\":\"Unsupported local method\"}");return;}var generation=backend.Generation;if(backend.IsCurrent(generation))await backend.RefreshNavigationAuthority();if(!backend.IsCurrent(generation)){Reply(e,401,"application/json","{\"error\":\"Sign in again\"}");return;}
+    if(local.EndsWith("-context")&&method!="GET"||local.EndsWith("-layout")&&method!="GET"&&method!="POST"){Reply(e,405,"application/json","{\"error\":\"Unsupported local method\"}");return;}var generation=backend.Generation;if(backend.SignedIn)await backend.RefreshNavigationAuthority();if(!backend.IsCurrent(generation)){Reply(e,401,"application/json","{\"error\":\"Sign in again\"}");return;}
     var allowedGeometry=DashboardLayoutStore.Allowed(backend.Bootstrap,Path.Combine(directory,"web","dashboard-catalog.json"),Path.Combine(directory,"web","routes.json"));var graphs=new DashboardLayoutStore(Path.Combine(appData,"DashboardLayouts"));object outcome;
     // Same one-over buffer as the draft body: 8193 chars lets an 8192-char layout through and
     // rejects anything longer with 413.
