@@ -50,7 +50,7 @@ internal sealed class Backend : IDisposable
             };
             client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(150) };
         }
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("PRIRIZO-ORBIT-Desktop/0.2.16");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("PRIRIZO-ORBIT-Desktop/" + DesktopPolicy.Version);
     }
     internal bool SignedIn { get { return Bootstrap != null && !String.IsNullOrEmpty(Actor); } }
     internal bool IsCurrent(int generation) { return Generation == generation && SignedIn; }
