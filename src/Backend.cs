@@ -84,11 +84,11 @@ internal sealed class Backend : IDisposable
     {
         if (QA) { if (Bootstrap == null) LoadQa(); return; }
         int generation = Generation;
-        var pTask = ReadJson("/api/profile");
-        var eTask = ReadJson("/api/preferences");
-        var tTask = ReadJson("/api/theme");
-        await Task.WhenAll(pTask, eTask, tTask);
-        var profile = pTask.Result; var prefs = eTask.Result; var theme = tTask.Result;
+        var profileTask = ReadJson("/api/profile");
+        var preferencesTask = ReadJson("/api/preferences");
+        var themeTask = ReadJson("/api/theme");
+        await Task.WhenAll(profileTask, preferencesTask, themeTask);
+        var profile = profileTask.Result; var prefs = preferencesTask.Result; var theme = themeTask.Result;
         if (generation != Generation) throw new InvalidOperationException("The session changed. Sign in again.");
         string policyActor = DesktopPolicy.String(prefs, "actorId");
         string profileActor = DesktopPolicy.String(profile, "actorId");

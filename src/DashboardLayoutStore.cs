@@ -22,13 +22,13 @@ sealed class DashboardLayoutStore
 	{
 		var json = new JavaScriptSerializer();
 		var routes = DesktopPolicy.Object(json.DeserializeObject(File.ReadAllText(routesFile)));
-		var e = DesktopPolicy.Object(DesktopPolicy.Get(boot, "preferences"));
+		var preferences = DesktopPolicy.Object(DesktopPolicy.Get(boot, "preferences"));
 		var theme = DesktopPolicy.Object(DesktopPolicy.Get(boot, "theme"));
 		// Matches only the path before '?' and '#' against "/p/" + route value, then puts the
 		// query and fragment back. With routes {"home":"x"}, "/p/x?a=1#b" becomes "home?a=1#b".
 		Func<string, string> canonical = href => { var h = href.Split('#'); var p = h[0].Split('?')[0]; var o = h[0].Contains("?") ? h[0].Substring(h[0].IndexOf('?')) : ""; var f = h.Length > 1 ? "#" + h[1] : ""; foreach (var r in routes) if (p == "/p/" + r.Value) return r.Key + o + f; return p + o + f; };
 		var menus = new HashSet<string>(
-			(DesktopPolicy.Get(e, "menus") as object[] ?? new object[0]).Select(DesktopPolicy.Object).Select(m => canonical(DesktopPolicy.String(m, "href"))),
+			(DesktopPolicy.Get(preferences, "menus") as object[] ?? new object[0]).Select(DesktopPolicy.Object).Select(m => canonical(DesktopPolicy.String(m, "href"))),
 			StringComparer.Ordinal);
 		// A card needs at least one route in the user's menus, and admin cards also need
 		// theme.admin to be true.

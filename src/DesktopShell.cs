@@ -143,11 +143,11 @@ internal sealed class AccountReaderPlan {
         try { return DesktopPolicy.String(DesktopPolicy.Object(json.DeserializeObject(Encoding.UTF8.GetString(body ?? new byte[0]))),"action"); }
         catch { return ""; }
     }
-    internal static AccountReaderPlan Prepare(JavaScriptSerializer json,byte[] encryptedCacheContent) {
+    internal static AccountReaderPlan Prepare(JavaScriptSerializer json,byte[] cachedContent) {
         Dictionary<string,object> cached=null;
         // The cached snapshot is used only if it has a transactions array and a non-empty
         // sourceModified; any parse failure simply drops the cache.
-        if(encryptedCacheContent!=null) { try { Dictionary<string,object> c=DesktopPolicy.Object(json.DeserializeObject(Encoding.UTF8.GetString(encryptedCacheContent))); if(DesktopPolicy.Get(c,"transactions") is object[] && DesktopPolicy.String(c,"sourceModified").Length>0) cached=c; } catch {}
+        if(cachedContent!=null) { try { Dictionary<string,object> c=DesktopPolicy.Object(json.DeserializeObject(Encoding.UTF8.GetString(cachedContent))); if(DesktopPolicy.Get(c,"transactions") is object[] && DesktopPolicy.String(c,"sourceModified").Length>0) cached=c; } catch {}
         }
         // cachedSourceModified is an empty array when there is no usable cache, which lets the
         // server tell "no cache" apart from a revision value.

@@ -49,7 +49,7 @@ internal sealed class DesktopClient:Form{
   try{
   foreach(KeyValuePair<string,object> m in DesktopPolicy.Object(backend.Json.DeserializeObject(File.ReadAllText(Path.Combine(directory,"web","routes.json"))))){
     routeAliases["/p/"+Convert.ToString(m.Value)]=m.Key;}
-  var loader=Path.Combine(appData,"RenderRuntime");environment=await CoreWebView2Environment.CreateAsync(null,loader,new CoreWebView2EnvironmentOptions{AllowSingleSignOnUsingOSPrimaryAccount=false});
+  var userDataFolder=Path.Combine(appData,"RenderRuntime");environment=await CoreWebView2Environment.CreateAsync(null,userDataFolder,new CoreWebView2EnvironmentOptions{AllowSingleSignOnUsingOSPrimaryAccount=false});
   await Setup(shell,true);initialized=true;shell.CoreWebView2.Navigate("https://app.pririzo-orbit.local/responsive.html");
   }catch(Exception e){startup.Text="The desktop app could not open.\r\n"+e.Message;}
  }
@@ -449,10 +449,10 @@ internal sealed class DesktopClient:Form{
     // Context is GET only; layout also accepts POST. Both refresh navigation authority first when
     // signed in; signed out, or a generation change in between, returns 401.
     if(local.EndsWith("-context")&&method!="GET"||local.EndsWith("-layout")&&method!="GET"&&method!="POST"){Reply(e,405,"application/json","{\"error\":\"Unsupported local method\"}");return;}var generation=backend.Generation;if(backend.SignedIn)await backend.RefreshNavigationAuthority();if(!backend.IsCurrent(generation)){Reply(e,401,"application/json","{\"error\":\"Sign in again\"}");return;}
-    var allowedGeometry=DashboardLayoutStore.Allowed(backend.Bootstrap,Path.Combine(directory,"web","dashboard-catalog.json"),Path.Combine(directory,"web","routes.json"));var graphs=new DashboardLayoutStore(Path.Combine(appData,"DashboardLayouts"));object outcome;
+    var allowedCards=DashboardLayoutStore.Allowed(backend.Bootstrap,Path.Combine(directory,"web","dashboard-catalog.json"),Path.Combine(directory,"web","routes.json"));var layouts=new DashboardLayoutStore(Path.Combine(appData,"DashboardLayouts"));object outcome;
     // Same one-over buffer as the draft body: 8193 chars lets an 8192-char layout through and
     // rejects anything longer with 413.
-    if(method=="POST"){string raw;using(var reader=new StreamReader(e.Request.Content,Encoding.UTF8)){var chars=new char[8193];int count=reader.ReadBlock(chars,0,chars.Length);if(count>8192){Reply(e,413,"application/json","{\"error\":\"Layout too large\"}");return;}raw=new string(chars,0,count);}var body=DesktopPolicy.Object(backend.Json.DeserializeObject(raw));var action=DesktopPolicy.String(body,"action");if(action!="save"&&action!="reset"){Reply(e,400,"application/json","{\"error\":\"Invalid layout action\"}");return;}outcome=action=="reset"?graphs.Reset(backend.Actor,allowedGeometry):graphs.Save(backend.Actor,body,allowedGeometry);}else outcome=graphs.Load(backend.Actor,allowedGeometry);
+    if(method=="POST"){string raw;using(var reader=new StreamReader(e.Request.Content,Encoding.UTF8)){var chars=new char[8193];int count=reader.ReadBlock(chars,0,chars.Length);if(count>8192){Reply(e,413,"application/json","{\"error\":\"Layout too large\"}");return;}raw=new string(chars,0,count);}var body=DesktopPolicy.Object(backend.Json.DeserializeObject(raw));var action=DesktopPolicy.String(body,"action");if(action!="save"&&action!="reset"){Reply(e,400,"application/json","{\"error\":\"Invalid layout action\"}");return;}outcome=action=="reset"?layouts.Reset(backend.Actor,allowedCards):layouts.Save(backend.Actor,body,allowedCards);}else outcome=layouts.Load(backend.Actor,allowedCards);
     if(local.EndsWith("-context")){var boot=new Dictionary<string,object>(backend.Bootstrap);boot["desktopGeneration"]=backend.Generation;boot["desktopAppearance"]=AppearancePayload();boot["dashboardLayout"]=outcome;boot["readOnlyPreview"]=readOnlyPreview;Reply(e,200,"application/json",backend.Json.Serialize(boot));}else Reply(e,200,"application/json",backend.Json.Serialize(outcome));return;
    }
    if(local=="/blank.html"){Reply(e,200,"text/html","<!doctype html><title>Signed out</title><p>Sign in to continue.</p>");return;}
