@@ -226,8 +226,8 @@ internal sealed class Backend : IDisposable
                 {
                     int status = (int)response.StatusCode; bool confirmed = false;
                     if (status == 200) {
-                        var json = Json; var raw = await response.Content.ReadAsStringAsync();
-                        var payload = DesktopPolicy.Object(json.DeserializeObject(raw));
+                        var raw = await response.Content.ReadAsStringAsync();
+                        var payload = DesktopPolicy.Object(Json.DeserializeObject(raw));
                         // Confirmation needs a real boolean true; a missing key, a string "true"
                         // or any other value counts as unconfirmed.
                         confirmed = DesktopPolicy.Get(payload, "signedOut") is bool && (bool)payload["signedOut"];

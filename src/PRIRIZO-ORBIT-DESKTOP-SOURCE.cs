@@ -458,7 +458,7 @@ internal sealed class DesktopClient:Form{
    if(local=="/blank.html"){Reply(e,200,"text/html","<!doctype html><title>Signed out</title><p>Sign in to continue.</p>");return;}
    // API reads are tied to the cancellation token of the pane that issued them; requests from
    // other views use no token.
-   if(DesktopPolicy.ApiPath(path)){var activePane=panes.FirstOrDefault(p=>(object)p.View.CoreWebView2==sender);await Api(e,path,method,activePane==null?CancellationToken.None:activePane.Reads.Token,activePane==null?null:activePane.View.CoreWebView2.Source);return;}
+   if(DesktopPolicy.ApiPath(path)){var activePane=panes.FirstOrDefault(p=>p.View.CoreWebView2==sender);await Api(e,path,method,activePane==null?CancellationToken.None:activePane.Reads.Token,activePane==null?null:activePane.View.CoreWebView2.Source);return;}
    if(method!="GET"&&method!="HEAD"){Reply(e,405,"text/plain","Unsupported local method.");return;}
    if(local.StartsWith("/api/")){Reply(e,403,"application/json","{\"error\":\"Use the desktop sign-in controls.\"}");return;}
    // The unescaped path is resolved under the web folder and must stay inside it after
