@@ -108,12 +108,12 @@ internal static class NativeTests {
             Check(cache.GetAfterValidation("actor-a", "policy-a", "/api/store", true).SequenceEqual(resource), "verified identity roundtrip");
             // After the roundtrip only one .bin file exists, so this is the entry that was just
             // written.
-            string randomFile = Directory.GetFiles(temp, "*.bin")[0];
-            byte[] tampered = File.ReadAllBytes(randomFile);
+            string cacheFile = Directory.GetFiles(temp, "*.bin")[0];
+            byte[] tampered = File.ReadAllBytes(cacheFile);
             // Flipping one bit in the middle of the protected blob must make the read return null
             // rather than throw or return altered data.
             tampered[tampered.Length / 2] ^= 1;
-            File.WriteAllBytes(randomFile, tampered);
+            File.WriteAllBytes(cacheFile, tampered);
             Check(cache.GetAfterValidation("actor-a", "policy-a", "/api/store", true) == null, "DPAPI integrity");
             // Writes 40 distinct entries to show the file count stays at 32 or fewer, not that
             // older entries stay readable.
@@ -168,11 +168,11 @@ internal static class NativeTests {
             try { delta.Merge(serializer, Encoding.UTF8.GetBytes("{\"unchanged\":true,\"sourceModified\":\"rev-other\"}")); }
             catch (InvalidDataException) { rejected = true; }
             Check(rejected, "mismatched source never merges");
-            bool notCompactable = false;
+            bool rejectedWithoutSnapshot = false;
             // With no snapshot to fall back on, an "unchanged" reply is rejected.
             try { fullFirst.Merge(serializer, Encoding.UTF8.GetBytes("{\"unchanged\":true,\"sourceModified\":\"rev-1\"}")); }
-            catch (InvalidDataException) { notCompactable = true; }
-            Check(notCompactable, "no snapshot cannot expose an unchanged response");
+            catch (InvalidDataException) { rejectedWithoutSnapshot = true; }
+            Check(rejectedWithoutSnapshot, "no snapshot cannot expose an unchanged response");
             Console.WriteLine(new JavaScriptSerializer().Serialize(new { passed = passed, failed = 0, layer = "native synthetic", product = 0, live = 0 }));
             return 0;
         } catch (Exception ex) {
