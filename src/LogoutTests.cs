@@ -137,11 +137,9 @@ static internal class LogoutTests {
     // The cache folder is replaced by a file of the same name, so the cache clear fails on every
     // platform while sign-out goes on.
     Directory.Delete(Path.Combine(root,"cache-failure")); File.WriteAllText(Path.Combine(root,"cache-failure"), "SYNTHETIC");
-    {
-     var result=b.BeginLogout().GetAwaiter().GetResult();
-     Check(!b.SignedIn && b.CacheClearFailed, "cache IO failure never leaves signed-in identity");
-     Check(result.Confirmed, "cache IO failure does not prevent old server revocation");
-    }
+    var result=b.BeginLogout().GetAwaiter().GetResult();
+    Check(!b.SignedIn && b.CacheClearFailed, "cache IO failure never leaves signed-in identity");
+    Check(result.Confirmed, "cache IO failure does not prevent old server revocation");
    }
    scenarios++;
    Console.WriteLine(new JavaScriptSerializer().Serialize(new{Scenarios=scenarios,Assertions=assertions,Passed=true,Failures=0,Skipped=0,Warnings=0,Retries=0}));
